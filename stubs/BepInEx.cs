@@ -1,0 +1,38 @@
+// Plain stand-in for the BepInEx mod loader, which does not run here: the plugin attribute, the plugin base
+// class and its logger, which writes to the console.
+using System;
+using System.Reflection;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
+
+        public string Name { get; }
+    }
+
+    public class BaseUnityPlugin : MonoBehaviour
+    {
+        protected BaseUnityPlugin() => Logger = new ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>().Name);
+
+        protected ManualLogSource Logger { get; }
+    }
+}
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+        public string SourceName { get; }
+
+        public void LogWarning(object data) => Console.WriteLine($"[Warning:{SourceName}] {data}");
+
+        public void LogError(object data) => Console.WriteLine($"[Error  :{SourceName}] {data}");
+    }
+}
